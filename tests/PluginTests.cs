@@ -80,6 +80,18 @@ namespace FlamethrowerReconnectFix.Tests
         }
 
         [Fact]
+        public void ClickLooksForDriverOnClickedShotgun()
+        {
+            Host.Connect(3);
+            ShotgunItem armed = Host.Flamethrower();
+            ShotgunItem bare = Host.Flamethrower(withDriver: false);
+
+            Assert.Contains("GetComponent<FlamethrowerStreamDriver>() encontrado (OK)", Host.Capture(() => FlamethrowerPatches.ItemActivate_Prefix(armed, true)));
+            Assert.Contains("GetComponent<FlamethrowerStreamDriver>() devolvió NULL (bug probable)", Host.Capture(() => FlamethrowerPatches.ItemActivate_Prefix(bare, true)));
+            Assert.DoesNotContain("[DIAG2]", Host.Capture(() => FlamethrowerPatches.ItemActivate_Prefix(armed, false)));
+        }
+
+        [Fact]
         public void SendLogsMessagingManagerState()
         {
             Host.Connect(5);

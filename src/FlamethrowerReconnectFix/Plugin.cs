@@ -254,7 +254,7 @@ namespace FlamethrowerReconnectFix
             return AccessTools.Method(type, "ItemActivate_Prefix");
         }
 
-        public static void Prefix(object __instance, bool buttonDown)
+        public static void Prefix(object __0, bool buttonDown)
         {
             // Only the press is checked, not the release.
             if (!buttonDown) return;
@@ -272,7 +272,7 @@ namespace FlamethrowerReconnectFix
                     MethodInfo getComponentGeneric = typeof(UnityEngine.Component)
                         .GetMethod("GetComponent", Type.EmptyTypes)
                         ?.MakeGenericMethod(driverType);
-                    driver = getComponentGeneric?.Invoke(__instance, null);
+                    driver = getComponentGeneric?.Invoke(__0, null);
                 }
                 catch (Exception ex) { threw = true; exMsg = ex.InnerException?.Message ?? ex.Message; }
 
